@@ -155,7 +155,7 @@ namespace SyneZo.DataCollection
         {
             string response = await QueryAsync("FUNC:SOUR:STEP:MODE?");
             // A non-numeric reply or an undefined number yields null.
-            if (int.TryParse(response, out int modeInt) && Enum.IsDefined(typeof(RK9920TestMode), modeInt))
+            if (int.TryParse(response, out int modeInt) && System.Enum.IsDefined(typeof(RK9920TestMode), modeInt))
             {
                 return (RK9920TestMode)modeInt;
             }
