@@ -7,7 +7,7 @@ using System.IO.Ports;
 namespace Devices
 {
     /// <summary>
-    /// 保存模式与各模式参数；FUNC:START 先回 Testing，再回由设定与测量值生成的结果行
+    /// 保存模式与各模式参数（设为 0 即关闭，查询回 OFF）；FUNC:START 先回 Testing，再回由设定与测量值生成的结果行
     /// </summary>
     public class Rk9920Tester
     {
@@ -69,8 +69,16 @@ namespace Devices
                 {
                     return new[] { Settings.GetValueOrDefault(parameter[..^1], "OFF") };
                 }
+                // 设为 0 即关闭该参数，之后查询回 OFF
                 string[] parts = parameter.Split(' ', 2);
-                Settings[parts[0]] = parts[1];
+                if (double.Parse(parts[1], CultureInfo.InvariantCulture) == 0)
+                {
+                    Settings.Remove(parts[0]);
+                }
+                else
+                {
+                    Settings[parts[0]] = parts[1];
+                }
             }
             // FUNC:STOP 与设定命令不回复
             return Array.Empty<string>();
