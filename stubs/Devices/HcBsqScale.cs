@@ -2,7 +2,7 @@
 using System;
 using System.Globalization;
 using System.IO.Ports;
-using System.Threading.Tasks;
+using System.Threading;
 
 namespace Devices
 {
@@ -41,14 +41,14 @@ namespace Devices
             port.NewLine = "\r\n";
             if (_continuous)
             {
-                Task.Run(async () =>
+                new Thread(() =>
                 {
                     while (port.IsOpen)
                     {
                         Send(port, Frame("NT", Gross - Tare));
-                        await Task.Delay(200);
+                        Thread.Sleep(200);
                     }
-                });
+                }) { IsBackground = true }.Start();
             }
             try
             {
@@ -61,7 +61,7 @@ namespace Devices
                     }
                 }
             }
-            catch (Exception) when (!port.IsOpen)
+            catch (Exception ex) when (ex is ObjectDisposedException || !port.IsOpen)
             {
             }
         }
@@ -75,7 +75,7 @@ namespace Devices
                     port.WriteLine(line);
                 }
             }
-            catch (Exception) when (!port.IsOpen)
+            catch (Exception ex) when (ex is ObjectDisposedException || !port.IsOpen)
             {
             }
         }

@@ -87,7 +87,7 @@ namespace Devices
                     port.Write(reply.ToArray(), 0, reply.Count);
                 }
             }
-            catch (Exception) when (!port.IsOpen)
+            catch (Exception ex) when (ex is ObjectDisposedException || !port.IsOpen)
             {
             }
         }

@@ -43,7 +43,7 @@ namespace Devices
                     }
                 }
             }
-            catch (Exception) when (!port.IsOpen)
+            catch (Exception ex) when (ex is ObjectDisposedException || !port.IsOpen)
             {
             }
         }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
-using System.Threading.Tasks;
 using ModbusLink.SerialPort;
 using RJCP.IO.Ports;
 
@@ -35,7 +34,7 @@ namespace SyneZo.DataCollection.Tests
             {
                 _devicePort = new SerialPort(name + "Dev", 9600);
                 _devicePort.Open();
-                Task.Run(() => device(_devicePort));
+                new Thread(() => device(_devicePort)) { IsBackground = true }.Start();
             }
         }
 
