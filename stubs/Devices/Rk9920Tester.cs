@@ -96,8 +96,10 @@ namespace Devices
             double measured = double.Parse(_measured, CultureInfo.InvariantCulture);
             bool pass = (up == null || measured <= double.Parse(up, CultureInfo.InvariantCulture))
                 && (down == null || measured >= double.Parse(down, CultureInfo.InvariantCulture));
-            string volt = Settings.TryGetValue(mode + ":VOLT", out string v) ? v + "kV" : "OFF";
-            return $"1,{mode},{volt},{(up == null ? "OFF" : up + unit)},{(down == null ? "OFF" : down + unit)},{_measured}{unit},{(pass ? "PASS" : "FAIL")}";
+            string volt = Settings.GetValueOrDefault(mode + ":VOLT");
+            return $"1,{mode},{Show(volt, "kV")},{Show(up, unit)},{Show(down, unit)},{_measured}{unit},{(pass ? "PASS" : "FAIL")}";
         }
+
+        private static string Show(string value, string unit) => value == null ? "OFF" : value + unit;
     }
 }
