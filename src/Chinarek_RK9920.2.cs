@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -197,9 +198,9 @@ namespace SyneZo.DataCollection
         {
             // 发送前进行防呆校验
             ValidateParameterForMode(mode, parameter);
-            // Mode and parameter are sent by their enum names, and the value is formatted with the
-            // current culture. A culture that writes a decimal comma would change the text sent.
-            await SendCommandAsync($"FUNC:SOUR:STEP:MODE:{mode}:{parameter} {value}");
+            // Mode and parameter are sent by their enum names, and the value is always written
+            // with a decimal point, whatever the current culture.
+            await SendCommandAsync($"FUNC:SOUR:STEP:MODE:{mode}:{parameter} {value.ToString(CultureInfo.InvariantCulture)}");
         }
 
         /// <summary>
@@ -332,9 +333,9 @@ namespace SyneZo.DataCollection
             Match match = Regex.Match(input, @"^([-+]?\d*\.?\d+)(.*)$");
             if (match.Success)
             {
-                // double.TryParse uses the current culture. If it fails, Value keeps its default
-                // while Unit is still set.
-                if (double.TryParse(match.Groups[1].Value, out double val))
+                // The number is read with a decimal point, whatever the culture. If it fails, Value
+                // keeps its default while Unit is still set.
+                if (double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
                 {
                     returnRes.Value = val;
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -199,8 +200,8 @@ namespace SyneZo.DataCollection
             // Throws ArgumentException before anything is sent.
             ValidateParameterForMode(mode, parameter);
             // Mode and parameter appear by enum member name, so those names must match the command
-            // keywords.
-            await SendCommandAsync($"FUNC:SOUR:STEP:MODE:{mode}:{parameter} {value}");
+            // keywords. The value is always written with a decimal point, whatever the culture.
+            await SendCommandAsync($"FUNC:SOUR:STEP:MODE:{mode}:{parameter} {value.ToString(CultureInfo.InvariantCulture)}");
         }
 
         /// <summary>
@@ -351,7 +352,7 @@ namespace SyneZo.DataCollection
             {
                 // A failed parse leaves Value at 0, which looks the same as a real zero. RawString
                 // keeps the original text.
-                if (double.TryParse(match.Groups[1].Value, out double numVal))
+                if (double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double numVal))
                 {
                     result.Value = numVal;
                 }

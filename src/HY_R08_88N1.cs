@@ -23,7 +23,7 @@ namespace SyneZo.DataCollection
         /// Each resolution has its own block of eight channel values. The register chosen therefore
         /// also fixes the divisor applied below.
         /// </summary>
-        private const ushort Register_Integer_Bit = 4700;
+        private const ushort Register_Integer_Bit = 4800;
         private const ushort Register_Decimal_Bit = 4736;
         private const ushort Register_2Decimal_Bit = 4672;
         private const ushort Register_3Decimal_Bit = 4608;

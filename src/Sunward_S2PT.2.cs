@@ -53,8 +53,8 @@ namespace SyneZo.DataCollection
                     return new BaseResponse<double[]>(null, result.ResponseErrorDetail, result.ResponseErrorInfo);
                 }
                 // Each register holds hundredths of a degree. For example, raw 2534 gives 25.34.
-                // Reading as ushort means values below zero cannot come out negative here.
-                return new BaseResponse<double[]>(resultData.Select(x => x * 0.01).ToArray(), "");
+                // The registers are signed 16-bit, so values below zero come out negative.
+                return new BaseResponse<double[]>(resultData.Select(x => (short)x * 0.01).ToArray(), "");
             }
             catch (System.Exception ex)
             {

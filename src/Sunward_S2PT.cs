@@ -43,9 +43,9 @@ namespace SyneZo.DataCollection
                     return new BaseResponse<double[]>(null, response.Exception, response.Message);
                 }
 
-                // Each raw count is in hundredths of a degree, so 2534 becomes 25.34. The
-                // registers are unsigned, so this conversion never yields a negative value.
-                var result = registers.Select(x => x * 0.01).ToArray();
+                // Each raw count is a signed 16-bit value in hundredths of a degree, so 2534
+                // becomes 25.34 and 0xF830 (-2000) becomes -20.
+                var result = registers.Select(x => (short)x * 0.01).ToArray();
                 return new BaseResponse<double[]>(result, "");
             }
             catch (Exception ex)

@@ -72,7 +72,7 @@ namespace SyneZo.DataCollection
                 // matters.
                 if (relayIndex < 0 || relayIndex >= _outputRelayCount)
                 {
-                    return new($"继电器索引{relayIndex}超出范围");
+                    return new(new Exception($"继电器索引{relayIndex}超出范围"), "");
                 }
                 // Writes one coil at the relay's own address, so relay index and coil address are
                 // the same number.
@@ -99,14 +99,14 @@ namespace SyneZo.DataCollection
                 // count.
                 if (startRelayIndex < 0 || startRelayIndex >= _outputRelayCount)
                 {
-                    return new($"继电器索引{startRelayIndex}超出范围");
+                    return new(new Exception($"继电器索引{startRelayIndex}超出范围"), "");
                 }
                 // Rejects arrays that would run past the last output, e.g. 8 outputs starting at 6
                 // allow at most 2 values. Shorter arrays are accepted and leave the rest
                 // unchanged.
                 if (values.Length > _outputRelayCount - startRelayIndex)
                 {
-                    return new($"批量操作继电器{deviceSlaveId}失败，输入数组长度{values.Length}与输出继电器数量{_outputRelayCount - startRelayIndex}不匹配");
+                    return new(new Exception($"批量操作继电器{deviceSlaveId}失败，输入数组长度{values.Length}与输出继电器数量{_outputRelayCount - startRelayIndex}不匹配"), "");
                 }
                 var response = await _modbusRtuService.WriteCoils(new ModbusRequest<bool>(deviceSlaveId, startRelayIndex, values));
                 if (!response.IsSuccess)

@@ -126,7 +126,7 @@ namespace SyneZo.DataCollection.Tests
         [Fact]
         public async Task J15_HY_R08_88N1_ReadResistance_ByResolutionWithOpenChannels()
         {
-            var slave = new ModbusSlave("input:4672=0,1000,0xFFFF,0xFFFF,1,0xE240", "input:4700=0,1000");
+            var slave = new ModbusSlave("input:4672=0,1000,0xFFFF,0xFFFF,1,0xE240", "input:4800=0,1000");
             using var pair = new PortPair(slave.Serve);
             var box = new HY_R08_88N1(pair.Master);
 
@@ -138,14 +138,15 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J18_Sunward_S2PT_ReadTemperature_InHundredths()
+        public async Task J18_Sunward_S2PT_ReadTemperature_InSignedHundredths()
         {
-            var slave = new ModbusSlave("input:0=2534,1870");
+            // 零下的温度是有符号寄存器值：0xF830 即 -2000
+            var slave = new ModbusSlave("input:0=2534,0xF830");
             using var pair = new PortPair(slave.Serve);
 
             var temperatures = await new Sunward_S2PT(pair.Master).ReadTemperature(2);
 
-            Assert.Equal(new[] { 25.34, 18.7 }, temperatures.Data);
+            Assert.Equal(new[] { 25.34, -20 }, temperatures.Data);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Threading.Tasks;
 using Devices;
 using Xunit;
@@ -35,6 +36,16 @@ namespace SyneZo.DataCollection.Tests
             Assert.True(result.IsSuccess, result.Message);
             Assert.Equal("2.5", tester.Settings["DC:UPLM"]);
             Assert.Equal("2.5", await driver.GetParameterAsync(RK9920TestMode.DC, RK9920TestParameter.UPLM));
+
+            // 以逗号为小数点的区域设置下，下发与回读的数值仍以小数点书写
+            var commaCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            commaCulture.NumberFormat.NumberDecimalSeparator = ",";
+            commaCulture.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = commaCulture;
+            var commaResult = await driver.SetAndVerifyParameterAsync(RK9920TestMode.DC, RK9920TestParameter.VOLT, 1.5);
+
+            Assert.True(commaResult.IsSuccess, commaResult.Message);
+            Assert.Equal("1.5", tester.Settings["DC:VOLT"]);
         }
 
         [Fact]
