@@ -11,7 +11,7 @@ namespace SyneZo.DataCollection.Tests
     public class ModbusDriverTests
     {
         [Fact]
-        public async Task J1_Art_DAM3153N_ReadRealTimeValue_ScalesUnipolarAndBipolarAndTruncates()
+        public async Task Art_DAM3153N_ReadRealTimeValue_ScalesUnipolarAndBipolarAndTruncates()
         {
             var slave = new ModbusSlave("input:0=0,65535,32768,13107,1,0,0,0");
             using var pair = new PortPair(slave.Serve);
@@ -26,7 +26,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J2_Art_DAM3153N_ReadHistoryMinAndMax_ReadTheirOwnBlocks()
+        public async Task Art_DAM3153N_ReadHistoryMinAndMax_ReadTheirOwnBlocks()
         {
             var slave = new ModbusSlave("input:0x124=13107,0,0,0,0,0,0,65535", "input:0xE1=65535,0,0,0,0,0,0,13107");
             using var pair = new PortPair(slave.Serve);
@@ -40,7 +40,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J3_Art_DAM3153N_ClearHistory_SetsEightCoils()
+        public async Task Art_DAM3153N_ClearHistory_SetsEightCoils()
         {
             var slave = new ModbusSlave();
             using var pair = new PortPair(slave.Serve);
@@ -53,7 +53,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J4_BaudRateAndParity_CodesLandInRegisters0x85And0x86()
+        public async Task BaudRateAndParity_CodesLandInRegisters0x85And0x86()
         {
             var slave = new ModbusSlave();
             using var pair = new PortPair(slave.Serve);
@@ -78,7 +78,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J5_Art_DAM3159HA_ReadRealTimeValue_TwoDecimals()
+        public async Task Art_DAM3159HA_ReadRealTimeValue_TwoDecimals()
         {
             var slave = new ModbusSlave("input:0=13107,65535,0,32768,1,0,0,0");
             using var pair = new PortPair(slave.Serve);
@@ -89,7 +89,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J6_Art_DAM3161_SingleChannel_WritesTypeAndScaledValue()
+        public async Task Art_DAM3161_SingleChannel_WritesTypeAndScaledValue()
         {
             var slave = new ModbusSlave();
             using var pair = new PortPair(slave.Serve);
@@ -106,7 +106,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J7_Art_DAM3161_ChannelBlock_OneWriteForEachRegisterBlock()
+        public async Task Art_DAM3161_ChannelBlock_OneWriteForEachRegisterBlock()
         {
             var slave = new ModbusSlave();
             using var pair = new PortPair(slave.Serve);
@@ -124,7 +124,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J15_HY_R08_88N1_ReadResistance_ByResolutionWithOpenChannels()
+        public async Task HY_R08_88N1_ReadResistance_ByResolutionWithOpenChannels()
         {
             var slave = new ModbusSlave("input:4672=0,1000,0xFFFF,0xFFFF,1,0xE240", "input:4800=0,1000");
             using var pair = new PortPair(slave.Serve);
@@ -138,7 +138,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J18_Sunward_S2PT_ReadTemperature_InSignedHundredths()
+        public async Task Sunward_S2PT_ReadTemperature_InSignedHundredths()
         {
             // 零下的温度是有符号寄存器值：0xF830 即 -2000
             var slave = new ModbusSlave("input:0=2534,0xF830");
@@ -150,7 +150,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J19_ZB_GA_HW02_ReadCO_RawReading()
+        public async Task ZB_GA_HW02_ReadCO_RawReading()
         {
             var slave = new ModbusSlave("input:4=0,350");
             using var pair = new PortPair(slave.Serve);
@@ -162,7 +162,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J20_ZSTechnology_Relay_ReadInputs_OneBoolPerRegister()
+        public async Task ZSTechnology_Relay_ReadInputs_OneBoolPerRegister()
         {
             var slave = new ModbusSlave("input:0=1,0,5,0");
             using var pair = new PortPair(slave.Serve);
@@ -173,7 +173,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J21_ZSTechnology_Relay_WritesCoils()
+        public async Task ZSTechnology_Relay_WritesCoils()
         {
             var slave = new ModbusSlave("coil:0=1,1,1,1,1,1,1,1,1,1");
             using var pair = new PortPair(slave.Serve);

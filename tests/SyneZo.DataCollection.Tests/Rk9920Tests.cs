@@ -11,7 +11,7 @@ namespace SyneZo.DataCollection.Tests
     public class Rk9920Tests
     {
         [Fact]
-        public async Task J8_SetAndVerifyTestMode_ReadsBackTheModeSet()
+        public async Task SetAndVerifyTestMode_ReadsBackTheModeSet()
         {
             var tester = new Rk9920Tester("0");
             using var pair = new PortPair(tester.Serve);
@@ -25,7 +25,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J9_SetAndVerifyParameter_ReadsBackTheValueSet()
+        public async Task SetAndVerifyParameter_ReadsBackTheValueSet()
         {
             var tester = new Rk9920Tester("0");
             using var pair = new PortPair(tester.Serve);
@@ -49,7 +49,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J10_StartTest_ParsesTheResultLine()
+        public async Task StartTest_ParsesTheResultLine()
         {
             var tester = new Rk9920Tester("0.35");
             using var pair = new PortPair(tester.Serve);

@@ -10,7 +10,7 @@ namespace SyneZo.DataCollection.Tests
     public class ScaleTests
     {
         [Fact]
-        public async Task J11_HC_BSQ_Modbus_ReadsFloatsStatusTotalsAndUnit()
+        public async Task HC_BSQ_Modbus_ReadsFloatsStatusTotalsAndUnit()
         {
             var slave = new ModbusSlave("holding:0=0x4120,0,0x3F80,0,0x4130,0,0x6B67,0", "holding:32=0,5,0x42C8,0",
                 "holding:512=0,0x4120", "coil:0=0,1,1,0,0,1,0,0");
@@ -32,7 +32,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J12_HC_BSQ_Modbus_WriteCommand_WritesOneToItsRegister()
+        public async Task HC_BSQ_Modbus_WriteCommand_WritesOneToItsRegister()
         {
             var slave = new ModbusSlave();
             using var pair = new PortPair(slave.Serve);
@@ -47,7 +47,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J13_HC_BSQ_Serial_ReadsFrames_InResponseModeWithAndWithoutAddress_AndContinuousMode()
+        public async Task HC_BSQ_Serial_ReadsFrames_InResponseModeWithAndWithoutAddress_AndContinuousMode()
         {
             var device = new HcBsqScale(12.5, 2);
             using var pair = new PortPair(device.Serve);
@@ -68,7 +68,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J14_HC_BSQ_Serial_WriteCommand_ChangesWhatTheScaleReportsNext()
+        public async Task HC_BSQ_Serial_WriteCommand_ChangesWhatTheScaleReportsNext()
         {
             var device = new HcBsqScale(12.5, 0);
             using var pair = new PortPair(device.Serve);
@@ -86,7 +86,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J16_QS_ST_08_AppliesDecimalSetting_StatusBits_TotalsAndUnitCode()
+        public async Task QS_ST_08_AppliesDecimalSetting_StatusBits_TotalsAndUnitCode()
         {
             // 小数位寄存器只取低 2 位：0x0103 即 3 位小数
             var slave = new ModbusSlave("holding:0=1,0x86A0,1,0x86A1,0x0103,0x25,0,1", "holding:13=0,2500,7");
@@ -103,7 +103,7 @@ namespace SyneZo.DataCollection.Tests
         }
 
         [Fact]
-        public async Task J17_QS_ST_08_WriteCommand_WritesCommandCodes()
+        public async Task QS_ST_08_WriteCommand_WritesCommandCodes()
         {
             var slave = new ModbusSlave();
             using var pair = new PortPair(slave.Serve);
