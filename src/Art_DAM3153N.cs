@@ -106,7 +106,6 @@ namespace SyneZo.DataCollection
                 // Eight consecutive input registers from 0x0000, one per channel. The result array
                 // keeps register order.
                 var readResult = await _modbusRtuService.ReadInputRegisters<ushort>(ModbusRequest<ushort>.ReadCreate(deviceAddress, 0x0000, 0x0008));
-                var regData = readResult.Data;
 
                 // Data is only used after success is confirmed. On failure the caller gets null
                 // data plus the master's exception and message.
@@ -116,7 +115,7 @@ namespace SyneZo.DataCollection
                     return new BaseResponse<double[]>(null, readResult.Exception, readResult.Message);
                 }
 
-                return new BaseResponse<double[]>(regData.Select(RegDataConvert).ToArray());
+                return new BaseResponse<double[]>(readResult.Data.Select(RegDataConvert).ToArray());
             }
             catch (Exception ex)
             {
@@ -141,12 +140,9 @@ namespace SyneZo.DataCollection
                     return new BaseResponse(new Exception($"不支持的波特率：{baudRate}"));
                 }
 
-                var regAddress = (ushort)0x85;
-                var data = _baudRateValue[baudRate];
-
                 // Writes one holding register. Per the parameter doc, only the broadcast address
                 // 255 is supported.
-                var writeResult = await _modbusRtuService.WriteHoldingRegisters<ushort>(new ModbusRequest<ushort>(deviceAddress, regAddress, new ushort[] { data }));
+                var writeResult = await _modbusRtuService.WriteHoldingRegisters<ushort>(new ModbusRequest<ushort>(deviceAddress, 0x85, new ushort[] { _baudRateValue[baudRate] }));
 
                 if (!writeResult.IsSuccess)
                 {
@@ -178,10 +174,7 @@ namespace SyneZo.DataCollection
 
                 // Parity goes to the register next to the baud rate, with codes taken from
                 // _parityValue.
-                var regAddress = (ushort)0x86;
-                var data = _parityValue[parity];
-
-                var writeResult = await _modbusRtuService.WriteHoldingRegisters<ushort>(new ModbusRequest<ushort>(deviceAddress, regAddress, new ushort[] { data }));
+                var writeResult = await _modbusRtuService.WriteHoldingRegisters<ushort>(new ModbusRequest<ushort>(deviceAddress, 0x86, new ushort[] { _parityValue[parity] }));
 
                 if (!writeResult.IsSuccess)
                 {
@@ -209,7 +202,6 @@ namespace SyneZo.DataCollection
                 // Stored minima start at 0x0124 and use the same scaling as live values, so they
                 // only match the instance's range settings.
                 var readResult = await _modbusRtuService.ReadInputRegisters<ushort>(ModbusRequest<ushort>.ReadCreate(deviceAddress, 0x0124, 0x0008));
-                var regData = readResult.Data;
 
                 if (!readResult.IsSuccess)
                 {
@@ -217,7 +209,7 @@ namespace SyneZo.DataCollection
                     return new BaseResponse<double[]>(null, readResult.Exception, readResult.Message);
                 }
 
-                return new BaseResponse<double[]>(regData.Select(RegDataConvert).ToArray());
+                return new BaseResponse<double[]>(readResult.Data.Select(RegDataConvert).ToArray());
             }
             catch (Exception ex)
             {
@@ -237,7 +229,6 @@ namespace SyneZo.DataCollection
                 // Stored maxima start at 0x00E1 and use the same conversion, eight values in
                 // register order.
                 var readResult = await _modbusRtuService.ReadInputRegisters<ushort>(ModbusRequest<ushort>.ReadCreate(deviceAddress, 0x00E1, 0x0008));
-                var regData = readResult.Data;
 
                 if (!readResult.IsSuccess)
                 {
@@ -245,7 +236,7 @@ namespace SyneZo.DataCollection
                     return new BaseResponse<double[]>(null, readResult.Exception, readResult.Message);
                 }
 
-                return new BaseResponse<double[]>(regData.Select(RegDataConvert).ToArray());
+                return new BaseResponse<double[]>(readResult.Data.Select(RegDataConvert).ToArray());
             }
             catch (Exception ex)
             {
@@ -262,12 +253,11 @@ namespace SyneZo.DataCollection
         {
             try
             {
-                var coilAddress = (ushort)0x049D;
                 // All eight coils from 0x049D are set true in one write, so the records are
                 // cleared together. There is no single-channel clear here.
                 var coilData = new bool[] { true, true, true, true, true, true, true, true };
 
-                var writeResult = await _modbusRtuService.WriteCoils(new ModbusRequest<bool>(deviceAddress, coilAddress, coilData));
+                var writeResult = await _modbusRtuService.WriteCoils(new ModbusRequest<bool>(deviceAddress, 0x049D, coilData));
 
                 if (!writeResult.IsSuccess)
                 {
@@ -292,12 +282,11 @@ namespace SyneZo.DataCollection
         {
             try
             {
-                var coilAddress = (ushort)0x045A;
                 // All eight coils from 0x045A are set true in one write, so the maximum records
                 // are cleared together.
                 var coilData = new bool[] { true, true, true, true, true, true, true, true };
 
-                var writeResult = await _modbusRtuService.WriteCoils(new ModbusRequest<bool>(deviceAddress, coilAddress, coilData));
+                var writeResult = await _modbusRtuService.WriteCoils(new ModbusRequest<bool>(deviceAddress, 0x045A, coilData));
 
                 if (!writeResult.IsSuccess)
                 {

@@ -82,7 +82,6 @@ namespace SyneZo.DataCollection
             {
                 // Eight consecutive input registers from 0x0000, converted in register order.
                 var readResult = await _modbusRtuService.ReadInputRegisters<ushort>(ModbusRequest<ushort>.ReadCreate(deviceAddress, 0x0000, 0x0008));
-                var regData = readResult.Data;
 
                 // On failure the caller gets null data with the master's exception and message.
                 // Exceptions below are logged when a log exists and returned, not thrown.
@@ -92,7 +91,7 @@ namespace SyneZo.DataCollection
                     return new BaseResponse<double[]>(null, readResult.Exception, readResult.Message);
                 }
 
-                return new BaseResponse<double[]>(regData.Select(RegDataConvert).ToArray());
+                return new BaseResponse<double[]>(readResult.Data.Select(RegDataConvert).ToArray());
             }
             catch (Exception ex)
             {
@@ -115,12 +114,9 @@ namespace SyneZo.DataCollection
                     return new BaseResponse(new Exception($"不支持的波特率：{baudRate}"));
                 }
 
-                var regAddress = (ushort)0x85;
-                var data = _baudRateValue[baudRate];
-
                 // Writes code 0x00..0x07 to holding register 0x85. Per the parameter doc, only
                 // broadcast address 255 is supported.
-                var writeResult = await _modbusRtuService.WriteHoldingRegisters<ushort>(new ModbusRequest<ushort>(deviceAddress, regAddress, new ushort[] { data }));
+                var writeResult = await _modbusRtuService.WriteHoldingRegisters<ushort>(new ModbusRequest<ushort>(deviceAddress, 0x85, new ushort[] { _baudRateValue[baudRate] }));
 
                 if (!writeResult.IsSuccess)
                 {
@@ -150,12 +146,9 @@ namespace SyneZo.DataCollection
                     return new BaseResponse(new Exception($"不支持的校验位：{parity}"));
                 }
 
-                var regAddress = (ushort)0x86;
-                var data = _parityValue[parity];
-
                 // Writes code 0x00..0x02 to holding register 0x86, the same single-register write
                 // as the baud rate.
-                var writeResult = await _modbusRtuService.WriteHoldingRegisters<ushort>(new ModbusRequest<ushort>(deviceAddress, regAddress, new ushort[] { data }));
+                var writeResult = await _modbusRtuService.WriteHoldingRegisters<ushort>(new ModbusRequest<ushort>(deviceAddress, 0x86, new ushort[] { _parityValue[parity] }));
 
                 if (!writeResult.IsSuccess)
                 {

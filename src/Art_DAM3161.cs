@@ -70,8 +70,6 @@ namespace SyneZo.DataCollection
         /// <returns>基础响应结果</returns>
         public async Task<BaseResponse> WriteChannelOutputTypeAsync(byte deviceAddress, int channelNumber, Art_DAM3161OutputType outputType)
         {
-            string typeName = outputType.ToString();
-
             try
             {
                 // Range is 1 to 16. This check keeps the computed register address inside the
@@ -105,7 +103,7 @@ namespace SyneZo.DataCollection
                     return new BaseResponse(response.Exception, $"配置{deviceAddress}通道{channelNumber}输出类型失败");
                 }
 
-                return new BaseResponse($"通道{channelNumber}输出类型配置为{typeName}成功");
+                return new BaseResponse($"通道{channelNumber}输出类型配置为{outputType}成功");
             }
             catch (Exception ex)
             {

@@ -113,8 +113,7 @@ namespace SyneZo.DataCollection
 
                 // Widening float to double is exact but keeps only float precision, e.g. 0.1f
                 // becomes 0.100000001490116.
-                float weight = ReadFloatFromRegisters(response.Data);
-                return new BaseResponse<double>((double)weight, "读取成功");
+                return new BaseResponse<double>(ReadFloatFromRegisters(response.Data), "读取成功");
             }
             catch (Exception ex)
             {

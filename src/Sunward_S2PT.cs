@@ -34,8 +34,6 @@ namespace SyneZo.DataCollection
             {
                 var response = await _modbusRtuService.ReadInputRegisters<ushort>(ModbusRequest<ushort>.ReadCreate(deviceSlaveId, 0, 2));
 
-                var registers = response.Data;
-
                 if (!response.IsSuccess)
                 {
                     _log?.SerialPortError(response.Message, response.Exception);
@@ -45,7 +43,7 @@ namespace SyneZo.DataCollection
 
                 // Each raw count is a signed 16-bit value in hundredths of a degree, so 2534
                 // becomes 25.34 and 0xF830 (-2000) becomes -20.
-                var result = registers.Select(x => (short)x * 0.01).ToArray();
+                var result = response.Data.Select(x => (short)x * 0.01).ToArray();
                 return new BaseResponse<double[]>(result, "");
             }
             catch (Exception ex)

@@ -32,8 +32,6 @@ namespace SyneZo.DataCollection
             {
                 var response = await _modbusRtuService.ReadInputRegisters<int>(ModbusRequest<int>.ReadCreate(deviceSlaveId, 4, 1));
 
-                var registers = response.Data;
-
                 if (!response.IsSuccess)
                 {
                     _log?.SerialPortError(response.Message, response.Exception);
@@ -43,7 +41,7 @@ namespace SyneZo.DataCollection
                 }
 
                 // The register value is returned as is, with no scaling applied.
-                var coValue = registers[0];
+                var coValue = response.Data[0];
 
                 return new BaseResponse<double>(coValue, "");
             }
