@@ -113,15 +113,14 @@ namespace SyneZo.DataCollection
                     RegisterAddress: 0,
                     RegistersLength: 8
                 ));
-                // RegistersData is read before IsSuccess is checked. It is only converted after
-                // the check passes, so a failed read never reaches RegDataConvert.
-                var resultData = result.RegistersData;
+                // RegistersData is only converted after the IsSuccess check passes, so a failed
+                // read never reaches RegDataConvert.
                 if (!result.IsSuccess)
                 {
                     _log?.SerialPortError(result.ResponseErrorInfo, result.ResponseErrorDetail);
                     return new BaseResponse<double[]>(null, result.ResponseErrorDetail, result.ResponseErrorInfo);
                 }
-                return new BaseResponse<double[]>(resultData.Select(RegDataConvert).ToArray(), "");
+                return new BaseResponse<double[]>(result.RegistersData.Select(RegDataConvert).ToArray(), "");
             }
             catch (Exception ex)
             {
@@ -231,13 +230,12 @@ namespace SyneZo.DataCollection
                     RegisterAddress: 0x124,
                     RegistersLength: 8
                 ));
-                var resultData = result.RegistersData;
                 if (!result.IsSuccess)
                 {
                     _log?.SerialPortError(result.ResponseErrorInfo, result.ResponseErrorDetail);
                     return new BaseResponse<double[]>(null, result.ResponseErrorDetail, result.ResponseErrorInfo);
                 }
-                return new BaseResponse<double[]>(resultData.Select(RegDataConvert).ToArray(), "");
+                return new BaseResponse<double[]>(result.RegistersData.Select(RegDataConvert).ToArray(), "");
             }
             catch (Exception ex)
             {
@@ -267,13 +265,12 @@ namespace SyneZo.DataCollection
                     RegisterAddress: 0xE1,
                     RegistersLength: 8
                 ));
-                var resultData = result.RegistersData;
                 if (!result.IsSuccess)
                 {
                     _log?.SerialPortError(result.ResponseErrorInfo, result.ResponseErrorDetail);
                     return new BaseResponse<double[]>(null, result.ResponseErrorDetail, result.ResponseErrorInfo);
                 }
-                return new BaseResponse<double[]>(resultData.Select(RegDataConvert).ToArray(), "");
+                return new BaseResponse<double[]>(result.RegistersData.Select(RegDataConvert).ToArray(), "");
             }
             catch (Exception ex)
             {

@@ -110,7 +110,7 @@ namespace SyneZo.DataCollection
             }
             catch (Exception ex)
             {
-                _log?.SerialPortError($"串口{_serialPort.PortName}启动测试发生异常: {ex.Message}"); ;
+                _log?.SerialPortError($"串口{_serialPort.PortName}启动测试发生异常: {ex.Message}");
                 return new BaseResponse<RK9920TestResult>(null, ex, "测试执行期间发生异常");
             }
             finally
@@ -278,7 +278,7 @@ namespace SyneZo.DataCollection
             catch (ArgumentException argEx)
             {
                 _log?.SerialPortError($"参数校验失败: {argEx.Message}");
-                return new BaseResponse(argEx, $"{argEx.Message}");
+                return new BaseResponse(argEx, argEx.Message);
             }
             catch (Exception ex)
             {
@@ -298,22 +298,22 @@ namespace SyneZo.DataCollection
         {
             if (string.IsNullOrEmpty(resultStr)) return null;
             string[] parts = resultStr.Split(',');
-            RK9920TestResult res = new RK9920TestResult { RawData = resultStr };
+            RK9920TestResult result = new RK9920TestResult { RawData = resultStr };
 
             // A result line is comma-separated: step, mode, voltage, upper limit, lower limit,
             // result value, status. Extra fields are ignored.
             if (parts.Length >= 7)
             {
-                if (int.TryParse(parts[0], out int step)) res.Step = step;
-                res.Mode = parts[1];
-                res.Voltage = ParseValueWithUnit(parts[2]);
-                res.UpLimit = ParseValueWithUnit(parts[3]);
-                res.DownLimit = ParseValueWithUnit(parts[4]);
-                res.ResultValue = ParseValueWithUnit(parts[5]);
-                res.Status = parts[6];
-                res.IsPass = parts[6].Equals("PASS", StringComparison.OrdinalIgnoreCase);
+                if (int.TryParse(parts[0], out int step)) result.Step = step;
+                result.Mode = parts[1];
+                result.Voltage = ParseValueWithUnit(parts[2]);
+                result.UpLimit = ParseValueWithUnit(parts[3]);
+                result.DownLimit = ParseValueWithUnit(parts[4]);
+                result.ResultValue = ParseValueWithUnit(parts[5]);
+                result.Status = parts[6];
+                result.IsPass = parts[6].Equals("PASS", StringComparison.OrdinalIgnoreCase);
             }
-            return res;
+            return result;
         }
 
         /// <summary>
@@ -322,11 +322,11 @@ namespace SyneZo.DataCollection
         private RK9920TestValue ParseValueWithUnit(string input)
         {
             if (string.IsNullOrWhiteSpace(input)) return null;
-            RK9920TestValue returnRes = new RK9920TestValue { RawString = input };
+            RK9920TestValue result = new RK9920TestValue { RawString = input };
             if (input.Equals("OFF", StringComparison.OrdinalIgnoreCase))
             {
-                returnRes.IsOff = true;
-                return returnRes;
+                result.IsOff = true;
+                return result;
             }
             // Splits leading digits from the unit suffix. For example, "1.500kV" gives Value 1.5
             // and Unit "kV". No prefix scaling is applied, so Value stays in the displayed unit.
@@ -337,11 +337,11 @@ namespace SyneZo.DataCollection
                 // keeps its default while Unit is still set.
                 if (double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
                 {
-                    returnRes.Value = val;
+                    result.Value = val;
                 }
-                returnRes.Unit = match.Groups[2].Value.Trim();
+                result.Unit = match.Groups[2].Value.Trim();
             }
-            return returnRes;
+            return result;
         }
         #endregion
     }

@@ -100,7 +100,7 @@ namespace SyneZo.DataCollection
                 await SendCommandAsync("FUNC:START");
 
                 // 读取启动回复，预期包含 "Testing"
-                this._serialPort.ReadTimeout = 2000;
+                _serialPort.ReadTimeout = 2000;
                 // The start acknowledgement must arrive within 2000 ms.
                 string response = await ReadLineAsync();
 
@@ -112,14 +112,14 @@ namespace SyneZo.DataCollection
                 }
 
                 // 测试已启动，按总超时时间等待测试结果
-                this._serialPort.ReadTimeout = timeoutMs;
+                _serialPort.ReadTimeout = timeoutMs;
                 // The whole timeoutMs is spent on this single result line. The default is 30000
                 // ms.
-                string result = await this.ReadLineAsync();
+                string result = await ReadLineAsync();
 
                 // ParseResult returns null for an empty line, so a completed response can carry
                 // null data.
-                return new BaseResponse<RK9920TestResult>(this.ParseResult(result), "测试完成");
+                return new BaseResponse<RK9920TestResult>(ParseResult(result), "测试完成");
             }
             catch (Exception ex)
             {

@@ -46,7 +46,6 @@ namespace SyneZo.DataCollection
                     RegisterAddress: 0,
                     RegistersLength: 2
                 ));
-                var resultData = result.RegistersData;
                 if (!result.IsSuccess)
                 {
                     _log?.SerialPortError(result.ResponseErrorInfo, result.ResponseErrorDetail);
@@ -54,7 +53,7 @@ namespace SyneZo.DataCollection
                 }
                 // Each register holds hundredths of a degree. For example, raw 2534 gives 25.34.
                 // The registers are signed 16-bit, so values below zero come out negative.
-                return new BaseResponse<double[]>(resultData.Select(x => (short)x * 0.01).ToArray(), "");
+                return new BaseResponse<double[]>(result.RegistersData.Select(x => (short)x * 0.01).ToArray(), "");
             }
             catch (System.Exception ex)
             {
