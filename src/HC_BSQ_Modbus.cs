@@ -178,28 +178,28 @@ namespace SyneZo.DataCollection
 
                 // Count and net total come from two separate requests, so they are not one atomic
                 // snapshot. If the first fails, the second is never sent.
-                var response1 = await _modbusService.ReadHoldingRegisters<ushort>(
+                var countResponse = await _modbusService.ReadHoldingRegisters<ushort>(
                     ModbusRequest<ushort>.ReadCreate(deviceAddress, countAddr, 2));
 
-                if (!response1.IsSuccess)
+                if (!countResponse.IsSuccess)
                 {
-                    _log?.SerialPortError(response1.Message, response1.Exception);
-                    return new BaseResponse<ScaleAccumulate>(null, response1.Exception, response1.Message);
+                    _log?.SerialPortError(countResponse.Message, countResponse.Exception);
+                    return new BaseResponse<ScaleAccumulate>(null, countResponse.Exception, countResponse.Message);
                 }
 
                 // The count is decoded as a signed 32-bit integer and then widened to long.
-                long accumulateCount = ReadInt32FromRegisters(response1.Data);
+                long accumulateCount = ReadInt32FromRegisters(countResponse.Data);
 
-                var response2 = await _modbusService.ReadHoldingRegisters<ushort>(
+                var netWeightResponse = await _modbusService.ReadHoldingRegisters<ushort>(
                     ModbusRequest<ushort>.ReadCreate(deviceAddress, netWeightAddr, 2));
 
-                if (!response2.IsSuccess)
+                if (!netWeightResponse.IsSuccess)
                 {
-                    _log?.SerialPortError(response2.Message, response2.Exception);
-                    return new BaseResponse<ScaleAccumulate>(null, response2.Exception, response2.Message);
+                    _log?.SerialPortError(netWeightResponse.Message, netWeightResponse.Exception);
+                    return new BaseResponse<ScaleAccumulate>(null, netWeightResponse.Exception, netWeightResponse.Message);
                 }
 
-                double accumulateNetWeight = ReadFloatFromRegisters(response2.Data);
+                double accumulateNetWeight = ReadFloatFromRegisters(netWeightResponse.Data);
 
                 var accumulate = new ScaleAccumulate
                 {
